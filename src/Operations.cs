@@ -732,6 +732,11 @@ namespace CaltaRix.Framework.Data
                         command.Connection.Open();
                     }
                     SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                    if (reader != null)
+                    {
+                        dt = new DataTable();
+                        dt.Load(reader);
+                    }
                     outParams = new List<Parameter>();
                     foreach (SqlParameter param in command.Parameters)
                     {
@@ -741,7 +746,7 @@ namespace CaltaRix.Framework.Data
                             {
                                 if (param.Value is string)
                                 {
-                                    outParams.Add(new Parameter(param.ParameterName, this.Encrypt(param.Value.ToString())));
+                                    outParams.Add(new Parameter(param.ParameterName, this.Decrypt(param.Value.ToString())));
                                 }
                                 else
                                 {
@@ -753,11 +758,6 @@ namespace CaltaRix.Framework.Data
                                 outParams.Add(new Parameter(param.ParameterName, param.Value));
                             }
                         }
-                    }
-                    if (reader != null)
-                    {
-                        dt = new DataTable();
-                        dt.Load(reader);
                     }
                     return dt;
                 }
@@ -864,6 +864,13 @@ namespace CaltaRix.Framework.Data
                             }
                             switch (validationParameter.Type)
                             {
+                                case AutoValidation.ValidationType.Number:
+                                    decimal number;
+                                    if (!decimal.TryParse(checkedValue.ToString(), out number))
+                                    {
+                                        throw new Exception(validationParameter.ErrorMessage);
+                                    }
+                                    break;
                                 case AutoValidation.ValidationType.Custom:
                                     if (!Regex.IsMatch(checkedValue.ToString(), validationParameter.Expression))
                                     {
@@ -927,6 +934,11 @@ namespace CaltaRix.Framework.Data
                         command.Connection.Open();
                     }
                     SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                    while (reader.Read())
+                    {
+                        list.Add(this.ReadSqlDataReader<T>(reader));
+                    }
+                    reader.Close();
                     outParams = new List<Parameter>();
                     foreach (SqlParameter param in command.Parameters)
                     {
@@ -936,7 +948,7 @@ namespace CaltaRix.Framework.Data
                             {
                                 if (param.Value is string)
                                 {
-                                    outParams.Add(new Parameter(param.ParameterName, this.Encrypt(param.Value.ToString())));
+                                    outParams.Add(new Parameter(param.ParameterName, this.Decrypt(param.Value.ToString())));
                                 }
                                 else
                                 {
@@ -948,10 +960,6 @@ namespace CaltaRix.Framework.Data
                                 outParams.Add(new Parameter(param.ParameterName, param.Value));
                             }
                         }
-                    }
-                    while (reader.Read())
-                    {
-                        list.Add(this.ReadSqlDataReader<T>(reader));
                     }
                     return list;
                 }
@@ -1019,6 +1027,12 @@ namespace CaltaRix.Framework.Data
                         command.Connection.Open();
                     }
                     SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                    T result = default(T);
+                    if (reader.Read())
+                    {
+                        result = this.ReadSqlDataReader<T>(reader);
+                    }
+                    reader.Close();
                     outParams = new List<Parameter>();
                     foreach (SqlParameter param in command.Parameters)
                     {
@@ -1028,7 +1042,7 @@ namespace CaltaRix.Framework.Data
                             {
                                 if (param.Value is string)
                                 {
-                                    outParams.Add(new Parameter(param.ParameterName, this.Encrypt(param.Value.ToString())));
+                                    outParams.Add(new Parameter(param.ParameterName, this.Decrypt(param.Value.ToString())));
                                 }
                                 else
                                 {
@@ -1041,11 +1055,7 @@ namespace CaltaRix.Framework.Data
                             }
                         }
                     }
-                    while (reader.Read())
-                    {
-                        return this.ReadSqlDataReader<T>(reader);
-                    }
-                    return default(T);
+                    return result;
                 }
                 throw new Exception("null command");
             }
@@ -1079,7 +1089,7 @@ namespace CaltaRix.Framework.Data
                         {
                             if (reader[properties[i].Name] is string)
                             {
-                                if (this.AllowEncryption)
+                                if (this.AllowEncryption && typeof(T) != typeof(StoredProcedureParameter))
                                 {
                                     typeof(T).InvokeMember(properties[i].Name, BindingFlags.Default | BindingFlags.SetProperty, null, retVal, new object[] { this.Decrypt(reader[properties[i].Name].ToString()) });
                                 }
@@ -1158,7 +1168,7 @@ namespace CaltaRix.Framework.Data
                     if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System")
                     {
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
-                        if (subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
+                        if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
                         {
                             object priamryKeyVlaue = this.GetPrimaryKeyValueFromSubObject(subObject);
                             parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue, Parameter.Direction.Output));
@@ -1188,7 +1198,7 @@ namespace CaltaRix.Framework.Data
                     if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System")
                     {
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
-                        if (subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
+                        if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
                         {
                             object priamryKeyVlaue = this.GetPrimaryKeyValueFromSubObject(subObject);
                             parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue));
@@ -1232,7 +1242,7 @@ namespace CaltaRix.Framework.Data
                             {
                                 if (param.Value is string)
                                 {
-                                    outParams.Add(new Parameter(param.ParameterName, this.Encrypt(param.Value.ToString())));
+                                    outParams.Add(new Parameter(param.ParameterName, this.Decrypt(param.Value.ToString())));
                                 }
                                 else
                                 {
