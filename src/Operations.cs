@@ -317,7 +317,7 @@ namespace CaltaRix.Framework.Data
             bool result = this.ExecuteNoneQuery(this.CommandInitialize(command, CommandType.StoredProcedure, parameters), out outParams);
             if (result == true)
             {
-                if (outParams != null && outParams.Count > 0)
+                if (outParams != null && outParams.Count > 0 && outParams[0].Value != DBNull.Value)
                 {
                     paramter = int.Parse(outParams[0].Value.ToString());
                 }
@@ -592,7 +592,7 @@ namespace CaltaRix.Framework.Data
         private SqlCommand CommandInitialize(string command, CommandType commandType = CommandType.StoredProcedure, List<Parameter> parameters = null)
         {
             SqlCommand cmd = new SqlCommand();
-            if (commandType == CommandType.StoredProcedure)
+            if (commandType == CommandType.StoredProcedure || commandType == CommandType.Text)
             {
                 if (parameters != null)
                 {
@@ -632,7 +632,7 @@ namespace CaltaRix.Framework.Data
         private SqlCommand CommandInitialize(string command, CommandType commandType = CommandType.StoredProcedure, params Parameter[] parameters)
         {
             SqlCommand cmd = new SqlCommand();
-            if (commandType == CommandType.StoredProcedure)
+            if (commandType == CommandType.StoredProcedure || commandType == CommandType.Text)
             {
                 if (parameters != null)
                 {
@@ -866,13 +866,13 @@ namespace CaltaRix.Framework.Data
                             {
                                 case AutoValidation.ValidationType.Number:
                                     decimal number;
-                                    if (!decimal.TryParse(checkedValue.ToString(), out number))
+                                    if (checkedValue != null && !decimal.TryParse(checkedValue.ToString(), out number))
                                     {
                                         throw new Exception(validationParameter.ErrorMessage);
                                     }
                                     break;
                                 case AutoValidation.ValidationType.Custom:
-                                    if (!Regex.IsMatch(checkedValue.ToString(), validationParameter.Expression))
+                                    if (checkedValue != null && !Regex.IsMatch(checkedValue.ToString(), validationParameter.Expression))
                                     {
                                         throw new Exception(validationParameter.ErrorMessage);
                                     }
@@ -1165,7 +1165,7 @@ namespace CaltaRix.Framework.Data
                 var p = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1));
                 if (p != null)
                 {
-                    if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System")
+                    if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System" && p.GetValue(dealWithThisObject) != null)
                     {
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
                         if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
@@ -1195,7 +1195,7 @@ namespace CaltaRix.Framework.Data
 
                 if (p != null)
                 {
-                    if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System")
+                    if (dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).PropertyType.Namespace != "System" && p.GetValue(dealWithThisObject) != null)
                     {
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
                         if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)

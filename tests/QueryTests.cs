@@ -26,6 +26,7 @@ namespace CaltaRix.Framework.Data.Tests
             operations.ExecuteNoneQuery("create procedure J2List @Total int output as select Name from J2Items order by Id; set @Total = (select count(*) from J2Items)");
             DataTable table = operations.ExecuteQuery("select Id, Name from J2Items order by Id");
             Assert.Equal(new object[] { 2, "b" }, table.Rows[1].ItemArray);
+            Assert.Equal("b", operations.ExecuteQuery("select Name from J2Items where Id = @Id", Operations.CommandType.Text, new Parameter("Id", 2)).Rows.Cast<DataRow>().Single()[0]);
             List<Parameter> outParams;
             table = operations.ExecuteQuery("J2List", out outParams, Operations.CommandType.StoredProcedure, new Parameter("Total", 0, Parameter.Direction.Output));
             Assert.Equal(2, table.Rows.Count);
@@ -78,6 +79,8 @@ namespace CaltaRix.Framework.Data.Tests
             Assert.Equal(7, stored.Country.Id);
             Exception missing = Assert.Throws<Exception>(() => operations.ExecuteNoneQuery("J5Add", new { Name = "Bob" }, out newId));
             Assert.EndsWith("named : Country", missing.Message);
+            Assert.True(operations.ExecuteNoneQuery("J5Add", new Person { Name = "Bob" }, out newId));
+            Assert.Null(operations.ExecuteQueryToObject<Person>("select * from J5People where Id = " + newId).Country);
         }
 
         [Fact]
