@@ -49,13 +49,13 @@ namespace CaltaRix.Framework.Data
             }
             if (!this.AutoValidat)
             {
-                bool allowAutoValidat = false;
+                bool allowAutoValidation = false;
                 if (ConfigurationManager.AppSettings["AutoValidation"] != null && !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["AutoValidation"].ToString()))
                 {
 
-                    bool.TryParse(ConfigurationManager.AppSettings["AutoValidation"].ToString(), out allowAutoValidat);
+                    bool.TryParse(ConfigurationManager.AppSettings["AutoValidation"].ToString(), out allowAutoValidation);
                 }
-                this.AutoValidat = allowAutoValidat;
+                this.AutoValidat = allowAutoValidation;
             }
             if (this.AllowEncryption)
             {
@@ -242,7 +242,7 @@ namespace CaltaRix.Framework.Data
         {
             if (this.AutoValidat)
             {
-                this.AutoValdatObject<T>(dealWithThisObject);
+                this.AutoValidateObject<T>(dealWithThisObject);
             }
             List<StoredProcedureParameter> spParameters = this.ExecuteQueryToList<StoredProcedureParameter>("select PARAMETER_NAME, PARAMETER_MODE from information_schema.parameters where specific_name='" + (command ?? string.Empty).Replace("'", "''") + "'");
             List<Parameter> parameters = new List<Parameter>();
@@ -263,7 +263,7 @@ namespace CaltaRix.Framework.Data
         {
             if (this.AutoValidat)
             {
-                this.AutoValdatObject<T>(dealWithThisObject);
+                this.AutoValidateObject<T>(dealWithThisObject);
             }
             List<StoredProcedureParameter> spParameters = this.ExecuteQueryToList<StoredProcedureParameter>("select PARAMETER_NAME, PARAMETER_MODE from information_schema.parameters where specific_name='" + (command ?? string.Empty).Replace("'", "''") + "'");
             List<Parameter> parameters = new List<Parameter>();
@@ -293,7 +293,7 @@ namespace CaltaRix.Framework.Data
         {
             if (this.AutoValidat)
             {
-                this.AutoValdatObject<T>(dealWithThisObject);
+                this.AutoValidateObject<T>(dealWithThisObject);
             }
             paramter = 0;
             List<StoredProcedureParameter> spParameters = this.ExecuteQueryToList<StoredProcedureParameter>("select PARAMETER_NAME, PARAMETER_MODE from information_schema.parameters where specific_name='" + (command ?? string.Empty).Replace("'", "''") + "'");
@@ -527,7 +527,7 @@ namespace CaltaRix.Framework.Data
         }
 
 
-        #region Pid methods
+        #region Encryption methods
         private string DefaultDecrypt(string data, string key)
         {
             byte[] results;
@@ -784,19 +784,19 @@ namespace CaltaRix.Framework.Data
             {
                 throw new Exception(" No priamry key was set for " + subObject.GetType().FullName);
             }
-            string priamryKeyName = subObject.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
-            return subObject.GetType().GetProperty(priamryKeyName).GetValue(subObject);
+            string primaryKeyName = subObject.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
+            return subObject.GetType().GetProperty(primaryKeyName).GetValue(subObject);
         }
 
         private object GetPrimaryKeyValueFromSubObject(object subObject)
         {
-            object baseInstan = Activator.CreateInstance(subObject.GetType().BaseType);
-            if (baseInstan.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault() == null)
+            object baseInstance = Activator.CreateInstance(subObject.GetType().BaseType);
+            if (baseInstance.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault() == null)
             {
                 throw new Exception(" No priamry key was set for " + subObject.GetType().FullName);
             }
-            string priamryKeyName = baseInstan.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
-            return subObject.GetType().GetProperty(priamryKeyName).GetValue(subObject);
+            string primaryKeyName = baseInstance.GetType().GetProperties().Where(p => p.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
+            return subObject.GetType().GetProperty(primaryKeyName).GetValue(subObject);
         }
 
         private List<T> ExecuteQueryToList<T>(SqlCommand command)
@@ -835,7 +835,7 @@ namespace CaltaRix.Framework.Data
             }
         }
 
-        private bool AutoValdatObject<T>(T checkIsObject)
+        private bool AutoValidateObject<T>(T checkIsObject)
         {
             PropertyInfo[] pros = typeof(T).GetProperties();
             foreach (PropertyInfo p in pros)
@@ -878,29 +878,29 @@ namespace CaltaRix.Framework.Data
                                     }
                                     break;
                                 case AutoValidation.ValidationType.DataBaseExistence:
-                                    Type argastTypeForSubObject = p.PropertyType;
-                                    if (argastTypeForSubObject.GetConstructor(new Type[] { typeof(int) }) != null)
+                                    Type subObjectType = p.PropertyType;
+                                    if (subObjectType.GetConstructor(new Type[] { typeof(int) }) != null)
                                     {
                                         if (checkedValue != null)
                                         {
-                                            string priamryKeyName = string.Empty;
+                                            string primaryKeyName = string.Empty;
                                             if (checkedValue.GetType().GetProperties().Where(pp => pp.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault() != null)
                                             {
-                                                priamryKeyName = checkedValue.GetType().GetProperties().Where(pp => pp.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
+                                                primaryKeyName = checkedValue.GetType().GetProperties().Where(pp => pp.GetCustomAttributes(typeof(PrimaryKey), true).Length != 0).FirstOrDefault().Name;
                                             }
-                                            if (string.IsNullOrWhiteSpace(priamryKeyName))
+                                            if (string.IsNullOrWhiteSpace(primaryKeyName))
                                             {
                                                 throw new Exception("No Primary Key was set for " + checkedValue.GetType().FullName);
                                             }
                                             string dataBaseExistenceMethodName = string.Empty;
-                                            object priamryKeyValue = checkedValue.GetType().GetProperty(priamryKeyName).GetValue(checkedValue);
+                                            object primaryKeyValue = checkedValue.GetType().GetProperty(primaryKeyName).GetValue(checkedValue);
                                             if (checkedValue.GetType().GetMethods().Where(pp => pp.GetCustomAttributes(typeof(DataBaseExistence), true).Length != 0).FirstOrDefault() != null)
                                             {
                                                 dataBaseExistenceMethodName = checkedValue.GetType().GetMethods().Where(pp => pp.GetCustomAttributes(typeof(DataBaseExistence), true).Length != 0).FirstOrDefault().Name;
                                             }
                                             if (!string.IsNullOrWhiteSpace(dataBaseExistenceMethodName))
                                             {
-                                                if (checkedValue.GetType().InvokeMember(dataBaseExistenceMethodName, BindingFlags.InvokeMethod, Type.DefaultBinder, checkedValue, new object[] { priamryKeyValue }) == null)
+                                                if (checkedValue.GetType().InvokeMember(dataBaseExistenceMethodName, BindingFlags.InvokeMethod, Type.DefaultBinder, checkedValue, new object[] { primaryKeyValue }) == null)
                                                 {
                                                     throw new Exception(validationParameter.ErrorMessage);
                                                 }
@@ -1105,10 +1105,10 @@ namespace CaltaRix.Framework.Data
                         }
                         else
                         {
-                            Type tmpTYpe = properties[i].PropertyType;
-                            if (tmpTYpe.GetConstructor(new Type[] { reader[properties[i].Name].GetType() }) != null)
+                            Type propertyType = properties[i].PropertyType;
+                            if (propertyType.GetConstructor(new Type[] { reader[properties[i].Name].GetType() }) != null)
                             {
-                                object defaultInstance = Activator.CreateInstance(tmpTYpe, new object[] { reader[properties[i].Name] });
+                                object defaultInstance = Activator.CreateInstance(propertyType, new object[] { reader[properties[i].Name] });
                                 typeof(T).InvokeMember(properties[i].Name, BindingFlags.Default | BindingFlags.SetProperty, null, retVal, new object[] { defaultInstance });
                             }
                         }
@@ -1170,13 +1170,13 @@ namespace CaltaRix.Framework.Data
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
                         if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
                         {
-                            object priamryKeyVlaue = this.GetPrimaryKeyValueFromSubObject(subObject);
-                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue, Parameter.Direction.Output));
+                            object primaryKeyValue = this.GetPrimaryKeyValueFromSubObject(subObject);
+                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), primaryKeyValue, Parameter.Direction.Output));
                         }
                         else
                         {
-                            object priamryKeyVlaue = this.GetPrimaryKeyValueFromObject(subObject);
-                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue, Parameter.Direction.Output));
+                            object primaryKeyValue = this.GetPrimaryKeyValueFromObject(subObject);
+                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), primaryKeyValue, Parameter.Direction.Output));
                         }
                     }
                     else
@@ -1200,13 +1200,13 @@ namespace CaltaRix.Framework.Data
                         object subObject = dealWithThisObject.GetType().GetProperty(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1)).GetValue(dealWithThisObject);
                         if (subObject.GetType().BaseType != typeof(object) && subObject.GetType().Namespace != subObject.GetType().BaseType.Namespace)
                         {
-                            object priamryKeyVlaue = this.GetPrimaryKeyValueFromSubObject(subObject);
-                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue));
+                            object primaryKeyValue = this.GetPrimaryKeyValueFromSubObject(subObject);
+                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), primaryKeyValue));
                         }
                         else
                         {
-                            object priamryKeyVlaue = this.GetPrimaryKeyValueFromObject(subObject);
-                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), priamryKeyVlaue));
+                            object primaryKeyValue = this.GetPrimaryKeyValueFromObject(subObject);
+                            parameters.Add(new Parameter(storedProcedureParameter.PARAMETER_NAME.Remove(0, 1), primaryKeyValue));
                         }
                     }
                     else
