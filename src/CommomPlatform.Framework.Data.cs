@@ -1,8 +1,4 @@
 using System;
-using System.Data;
-using System.Data.Odbc;
-using System.Data.SqlClient;
-// source: .\CaltaRix.Framework.Data\Parameter.cs
 namespace CaltaRix.Framework.Data {
     public class Parameter {
         private string name;
@@ -41,7 +37,6 @@ namespace CaltaRix.Framework.Data {
         public enum Direction {Input, Output};
     }
 }
-// source: .\CaltaRix.Framework.Data\PrimaryKey.cs
 namespace CaltaRix.Framework.Data {
     /// <summary>
     /// Carries no members; its presence alone flags the field as the record's primary key.
@@ -49,7 +44,6 @@ namespace CaltaRix.Framework.Data {
     public class PrimaryKey : Attribute {
     }
 }
-// source: .\CaltaRix.Framework.Data\StoredProcedureParameter.cs
 namespace CaltaRix.Framework.Data {
     /// <summary>
     /// Holds one stored procedure parameter's name and mode as text strings, unparsed.
